@@ -140,7 +140,7 @@ namespace SOLNOTEC.Devices
 				setLinked(true);
 
 				// Only visible rooms are announced, in name order.
-				foreach (CrestronHomeRoom room in Rooms.Where(r => r.IsVisible).OrderBy(r => r.Name))
+				foreach (CrestronHomeRoom room in Rooms.Where(r => r.Display).OrderBy(r => r.Name))
 				{ onAdd?.Invoke(room); }
 
 				onEnd?.Invoke();
@@ -367,7 +367,7 @@ namespace SOLNOTEC.Devices
 				// A room is hidden when its id is 1001, its name is "Whole House" in any case, or
 				// its name contains any filter entry, ignoring case. For example, the filter "
 				// Garage, ,Pool" gives ["Garage","Pool"], so "Pool House" is hidden.
-				r.setVisible(r.RoomID != cWholeHouse && !string.Equals(r.Name, "Whole House", StringComparison.OrdinalIgnoreCase) && !mFilters.Any(f => r.Name.IndexOf(f, StringComparison.OrdinalIgnoreCase) >= 0));
+				r.setDisplay(r.RoomID != cWholeHouse && !string.Equals(r.Name, "Whole House", StringComparison.OrdinalIgnoreCase) && !mFilters.Any(f => r.Name.IndexOf(f, StringComparison.OrdinalIgnoreCase) >= 0));
 			}
 		}
 
@@ -381,9 +381,9 @@ namespace SOLNOTEC.Devices
 		/// These lists are rebuilt and sorted by name on every access. Changing them does not
 		/// change Rooms.
 		/// </summary>
-		public List<CrestronHomeRoom> RoomsWithLights { get { return Rooms.Where(r => r.NumberOfLights > 0).OrderBy(r => r.Name).ToList(); } }
-		public List<CrestronHomeRoom> RoomsWithShades { get { return Rooms.Where(r => r.NumberOfShades > 0).OrderBy(r => r.Name).ToList(); } }
-		public List<CrestronHomeRoom> RoomsShown { get { return Rooms.Where(r => r.IsVisible).OrderBy(r => r.Name).ToList(); } }
+		public List<CrestronHomeRoom> RoomsWithLights { get { return Rooms.Where(r => r.Lights.Count > 0).OrderBy(r => r.Name).ToList(); } }
+		public List<CrestronHomeRoom> RoomsWithShades { get { return Rooms.Where(r => r.Shades.Count > 0).OrderBy(r => r.Name).ToList(); } }
+		public List<CrestronHomeRoom> RoomsShown { get { return Rooms.Where(r => r.Display).OrderBy(r => r.Name).ToList(); } }
 
 		public CrestronHomeLight getLight(int id)
 		{

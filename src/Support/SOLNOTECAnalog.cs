@@ -72,7 +72,7 @@ namespace SOLNOTEC.Support
             //
 
             Min = 0;                // min value for ramping an analog value
-            // Min and Max bound the ramps of Raise(), Lower() and Ramp(); Max = 100 means a
+            // Min and Max bound the ramps of Raise() and Lower(); Max = 100 means a
             // percentage scale rather than the 0-65535 one.
             Max = 100;              // max value for ramping an analog value
             incrementTimer = 100;   // 100ms
@@ -315,8 +315,6 @@ namespace SOLNOTEC.Support
                         interval = 150d;
                     }
 
-                    var up = target > value;
-
                     var timer = timerCounter;
 
                     tTimer = new System.Timers.Timer(interval) { AutoReset = true };
@@ -334,20 +332,15 @@ namespace SOLNOTEC.Support
 
                             var next = usValue;
 
-                            for (var i = 0; i < step; i++)
-                            {
-                                if (up)
-                                    next = next < Max ? (ushort)(next + 1) : Max;
-                                else
-                                    next = next > Min ? (ushort)(next - 1) : Min;
-                            }
+                            for (var i = 0; i < step && next != target; i++)
+                                next = next < target ? (ushort)(next + 1) : (ushort)(next - 1);
 
-                            // The last step stops the timer without calling update(), so the value
-                            // reaching the target isn't recorded as a change.
+                            // Steps toward the target without passing it; the step that reaches
+                            // it is recorded as a change too, then the timer stops.
+                            update(next);
+
                             if (next == target)
                                 StopTheTimer();
-                            else
-                                update(next);
                         }
 
                         raiseAnalogChanged();
@@ -487,6 +480,45 @@ namespace SOLNOTEC.Support
 
             // Dispatches the first step that doIncrement() made, after the lock is released.
             raiseAnalogChanged();
+        }
+
+        /// <summary>
+        /// Takes the next step, and while that says to go on, keeps stepping every incrementTimer ms
+        /// 
+        /// To be called on the lock
+        /// </summary>
+        /// <param name="up">true --> up, false = down</param>
+        private void continueIncrementing(bool up)
+        {
+            // the start timer has fired - the repeating timer takes its place
+            StopTheTimer();
+
+            if (!doIncrement(up))
+                return;
+
+            var timer = timerCounter;
+
+            tTimer = new System.Timers.Timer(Math.Max((int)incrementTimer, 1)) { AutoReset = true };
+
+            tTimer.Elapsed += (sender, arguments) =>
+            {
+                lock (_lock)
+                {
+                    //
+                    // as above - only carry on if this timer is
+                    // still the one that's running
+                    //
+                    if (timerCounter != timer)
+                        return;
+
+                    if (!doIncrement(up))
+                        StopTheTimer();
+                }
+
+                raiseAnalogChanged();
+            };
+
+            tTimer.Start();
         }
 
         /// <summary>
