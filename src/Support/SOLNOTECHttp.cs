@@ -42,11 +42,6 @@ namespace SOLNOTEC.Support
         public HttpResponseMessage Response { get { return response; } }
 
         /// <summary>
-        /// The body of the last response
-        /// </summary>
-        public string Content { get { return content; } }
-
-        /// <summary>
         /// Strips CR and LF from bodies before they are parsed
         /// </summary>
         public bool RemoveCRLF { get { return removeCRLF; } set { removeCRLF = value; } }

@@ -10,7 +10,7 @@ namespace SOLNOTEC.Tests
 {
     public class SupportTests
     {
-        const string Folder = SOLNOTECFile.getSOLNOTECDirectory + "Tests/";
+        const string Folder = SOLNOTECFile.getSOLNOTECDirectory + "Test";
 
         [Fact]
         public void RaiseAndLowerStepUntilTheBoundOrTheRelease()
