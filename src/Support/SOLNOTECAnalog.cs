@@ -72,7 +72,7 @@ namespace SOLNOTEC.Support
             //
 
             Min = 0;                // min value for ramping an analog value
-            // Min and Max bound the ramps of Raise() and Lower(); Max = 100 means a
+            // Min and Max bound the ramps of Raise(), Lower() and Ramp(); Max = 100 means a
             // percentage scale rather than the 0-65535 one.
             Max = 100;              // max value for ramping an analog value
             incrementTimer = 100;   // 100ms
@@ -291,6 +291,8 @@ namespace SOLNOTEC.Support
             lock (_lock)
             {
                 StopTheTimer();
+
+                target = Math.Min(Math.Max(target, Min), Max);
 
                 var value = usValue;
 

@@ -55,6 +55,7 @@ namespace SOLNOTEC.Tests
         {
             var recorder = new VacationRecorder();
             recorder.record(Monday.AddDays(-7), Levels(1, 1), 52);
+            recorder.record(Monday.AddDays(-6), Levels(2, 2), 52);
             recorder.record(Monday, Levels(0, 100), 52);
             recorder.record(Monday.AddHours(1), Levels(50, 100), 52);
 
@@ -62,6 +63,8 @@ namespace SOLNOTEC.Tests
             VacationDay day = recorder.pickDay(Monday.AddDays(1), out string which);
             Assert.Equal("2001-01-01", day.date);
             Assert.Equal("2000-12-25", recorder.pickDay(Monday, out which).date);
+            // with nothing earlier in its week, day 373 since 2000-01-03 takes the second of three
+            Assert.Equal("2000-12-26", recorder.pickDay(Monday.AddDays(9), out which).date);
 
             Assert.Equal(Levels(0, 100), day.stateAt(32399, day.changes));
             Assert.Equal(Levels(50, 100), day.stateAt(32400, day.changes));

@@ -58,6 +58,11 @@ namespace SOLNOTEC.Tests
                 Assert.True(Wait.Until(() => seen.Last() == 20));
                 Thread.Sleep(300);
                 Assert.Equal(20, analog.uShortValue);
+
+                analog.Ramp(200);
+                Assert.True(Wait.Until(() => seen.Last() == 100));
+                Thread.Sleep(300);
+                Assert.Equal(100, analog.uShortValue);
             }
         }
 
