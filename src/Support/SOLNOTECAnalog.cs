@@ -470,10 +470,9 @@ namespace SOLNOTEC.Support
                                 return;
 
                             continueIncrementing(b);
-
-                            // Called while the lock is held, unlike everywhere else.
-                            raiseAnalogChanged();
                         }
+
+                        raiseAnalogChanged();
                     };
 
                     tTimer.Start();

@@ -104,7 +104,7 @@ namespace SOLNOTEC.Support
                 //
                 // pick up anything already in place
                 //
-                check(SOLNOTECFile.Exists(directory, fileName));
+                check(null);
             }
             catch (Exception e)
             {
@@ -112,7 +112,7 @@ namespace SOLNOTEC.Support
             }
         }
 
-        private void check(bool now)
+        private void check(bool? now)
         {
             onConsole?.Invoke($"SOLNOTECFileFlag: check() {directory}{fileName} now {now}");
 
@@ -121,12 +121,16 @@ namespace SOLNOTEC.Support
 
             lock (_lock)
             {
+                // null asks the file itself, read here under the lock so an event taken meanwhile
+                // isn't undone by an older answer
+                now = now ?? SOLNOTECFile.Exists(directory, fileName);
+
                 // A repeated event with no change in state fires nothing, so creation followed by
                 // an existence check doesn't double up.
                 if (now == isSet)
                     return;
 
-                update(now);
+                update(now.Value);
             }
 
             //
@@ -136,7 +140,7 @@ namespace SOLNOTEC.Support
             {
                 // Called outside the lock so a handler can read isSet or touch the file without a
                 // deadlock.
-                onChanged?.Invoke(now);
+                onChanged?.Invoke(now.Value);
             }
             catch (Exception e)
             {
@@ -167,7 +171,7 @@ namespace SOLNOTEC.Support
         private void watcherLost()
         {
             // After lost events the watcher can't say what happened, so the file itself is asked.
-            check(SOLNOTECFile.Exists(directory, fileName));
+            check(null);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using SOLNOTEC.Support;
 using Xunit;
 
@@ -22,9 +23,17 @@ namespace SOLNOTEC.Tests
 
                 analog.Raise(true);
                 Assert.Equal(1, analog.uShortValue);
+                // a handler that waits on another thread reading the level must not be kept waiting
+                var stalled = 0;
+                analog.onAnalog += value =>
+                {
+                    if (!Task.Factory.StartNew(() => analog.uShortValue, TaskCreationOptions.LongRunning).Wait(1000))
+                        stalled++;
+                };
                 Assert.True(Wait.Until(() => analog.uShortValue == 5));
                 Thread.Sleep(100);
                 Assert.Equal(5, analog.uShortValue);
+                Assert.Equal(0, stalled);
 
                 analog.Lower(true);
                 analog.Lower(false);
