@@ -1,7 +1,5 @@
 using System;
 
-#pragma warning disable 0219
-
 namespace SOLNOTEC.Support
 {
     /// <summary>
@@ -88,8 +86,8 @@ namespace SOLNOTEC.Support
         {
             add
             {
-                SOLNOTECAnalogChanged __oldOnAnalog;
-                SOLNOTECAnalogChanged __newOnAnalog;
+                SOLNOTECAnalogChanged oldOnAnalog;
+                SOLNOTECAnalogChanged newOnAnalog;
                 SOLNOTECAnalogChanged expectedOnAnalog;
                 // Each loop recombines from the latest value until the CompareExchange finds
                 // nothing swapped in between, so a handler added at the same time on another
@@ -99,25 +97,25 @@ namespace SOLNOTEC.Support
                 // Do the atomic comparison exchange combination to add delegates in thread safe way.
                 do
                 {
-                    __oldOnAnalog = expectedOnAnalog;
-                    __newOnAnalog = (SOLNOTECAnalogChanged)Delegate.Combine(__oldOnAnalog, value);
-                    expectedOnAnalog = System.Threading.Interlocked.CompareExchange(ref onAnalogChanged, __newOnAnalog, __oldOnAnalog);
-                } while (expectedOnAnalog != __oldOnAnalog);
+                    oldOnAnalog = expectedOnAnalog;
+                    newOnAnalog = (SOLNOTECAnalogChanged)Delegate.Combine(oldOnAnalog, value);
+                    expectedOnAnalog = System.Threading.Interlocked.CompareExchange(ref onAnalogChanged, newOnAnalog, oldOnAnalog);
+                } while (expectedOnAnalog != oldOnAnalog);
             }
             remove
             {
-                SOLNOTECAnalogChanged __oldOnAnalog;
-                SOLNOTECAnalogChanged __newOnAnalog;
+                SOLNOTECAnalogChanged oldOnAnalog;
+                SOLNOTECAnalogChanged newOnAnalog;
                 SOLNOTECAnalogChanged expectedOnAnalog;
                 expectedOnAnalog = onAnalogChanged; // Set the initial comparison value.
 
                 // Do the atomic comparison exchange combination to remove delegates in thread safe way.
                 do
                 {
-                    __oldOnAnalog = expectedOnAnalog;
-                    __newOnAnalog = (SOLNOTECAnalogChanged)Delegate.Remove(__oldOnAnalog, value);
-                    expectedOnAnalog = System.Threading.Interlocked.CompareExchange(ref onAnalogChanged, __newOnAnalog, __oldOnAnalog);
-                } while (expectedOnAnalog != __oldOnAnalog);
+                    oldOnAnalog = expectedOnAnalog;
+                    newOnAnalog = (SOLNOTECAnalogChanged)Delegate.Remove(oldOnAnalog, value);
+                    expectedOnAnalog = System.Threading.Interlocked.CompareExchange(ref onAnalogChanged, newOnAnalog, oldOnAnalog);
+                } while (expectedOnAnalog != oldOnAnalog);
             }
         }
 
@@ -222,7 +220,7 @@ namespace SOLNOTEC.Support
         {
             if (press)
             {
-                rampUp(true);
+                startIncrementing(true);
             }
             else
             {
@@ -238,7 +236,7 @@ namespace SOLNOTEC.Support
         {
             if (press)
             {
-                rampUp(false);
+                startIncrementing(false);
             }
             else
             {
@@ -379,18 +377,18 @@ namespace SOLNOTEC.Support
         // convert a Crestron value into a percentage - numbers are used by the JSON interface rather than parsing
         // Crestron's "XXXXXX" macros in SIMPL
         //
-        public static ushort FromCrestron(ushort percentage)
+        public static ushort FromCrestron(ushort value)
         {
             // 65535 / 658 rounds to 100 anyway, but the special case keeps ToCrestron(100) and
             // FromCrestron() a pair.
-            if (percentage == Crestron100Percent)
+            if (value == Crestron100Percent)
                 return 100;
 
             // Dividing by 658 and rounding to nearest, 32767 gives 50, 65142 gives 99.
-            return (ushort)((percentage / (float)Crestron1Percent) + 0.5f);  // add 0.5 so we round rather
-                                                                             // than truncate - floats require
-                                                                             // that we have at least one operand as a float
-                                                                             // to avoid truncation
+            return (ushort)((value / (float)Crestron1Percent) + 0.5f);  // add 0.5 so we round rather
+                                                                        // than truncate - floats require
+                                                                        // that we have at least one operand as a float
+                                                                        // to avoid truncation
         }
 
         /// <summary>
@@ -412,7 +410,7 @@ namespace SOLNOTEC.Support
             {
                 // Linear map from the in range onto the out range, truncated to short; 5 from 0-10
                 // onto 0-100 gives 50. Equal in bounds would divide by zero, so those give outLow.
-                return (short)((((float)(value - inLow) / (float)(inHigh - inLow)) * (outHigh - outLow)) + outLow);
+                return (short)((((float)(value - inLow) / (inHigh - inLow)) * (outHigh - outLow)) + outLow);
             }
         }
 
@@ -443,14 +441,14 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// 
         /// </summary>
-        /// <param name="b"></param>
-        private void rampUp(bool b)
+        /// <param name="up"></param>
+        private void startIncrementing(bool up)
         {
             lock (_lock)
             {
                 StopTheTimer();
 
-                if (doIncrement(b))
+                if (doIncrement(up))
                 {
                     var timer = timerCounter;
 
@@ -469,7 +467,7 @@ namespace SOLNOTEC.Support
                             if (timerCounter != timer)
                                 return;
 
-                            continueIncrementing(b);
+                            continueIncrementing(up);
                         }
 
                         raiseAnalogChanged();
@@ -591,7 +589,7 @@ namespace SOLNOTEC.Support
         //
         private void raiseAnalogChanged()
         {
-            int priority;
+            ushort value;
 
             for (; ; )
             {
@@ -625,7 +623,7 @@ namespace SOLNOTEC.Support
                             dispatchCounter = changeCounter;
 
                             // Store in case of change.
-                            priority = usValue;
+                            value = usValue;
                         }
 
                         onChanged = onAnalogChanged;
@@ -636,7 +634,7 @@ namespace SOLNOTEC.Support
                             {
                                 // A failing handler is reported and dispatch carries on, so one
                                 // bad subscriber can't hold _lockWorker forever.
-                                onChanged((ushort)priority);
+                                onChanged(value);
                             }
                             catch (Exception e)
                             {
