@@ -67,7 +67,7 @@ namespace SOLNOTEC.SDK.Vacation
 
             try
             {
-                string date = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                string date = now.ToString(cDate, CultureInfo.InvariantCulture);
                 int seconds = secondsOf(now);
 
                 var dirty = false;
@@ -233,9 +233,7 @@ namespace SOLNOTEC.SDK.Vacation
             {
                 DateTime date;
 
-                // Must match cDate, or files written by write() would be skipped here and never
-                // replayed or cleaned up.
-                if (DateTime.TryParseExact(Path.GetFileNameWithoutExtension(file), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+                if (DateTime.TryParseExact(Path.GetFileNameWithoutExtension(file), cDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
                     days.Add(date.Date);
             }
 
