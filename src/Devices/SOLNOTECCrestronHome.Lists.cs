@@ -114,7 +114,7 @@ namespace SOLNOTEC.Devices
 		{
 			CrestronHomeJSONRoom jsonRoom = JSONRooms.Find(r => r.id == roomId) ?? new CrestronHomeJSONRoom() { id = roomId, name = string.Empty };
 
-			if (CrestronHomeRoomsList(jsonRoom))
+			if (CrestronHomeRoomNotListed(jsonRoom))
 			{
 				CrestronHomeRoom room = new CrestronHomeRoom(this) { Name = jsonRoom.name, onConsole = onConsole };
 				room.setRoomID(roomId);

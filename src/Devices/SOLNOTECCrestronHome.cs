@@ -71,7 +71,7 @@ namespace SOLNOTEC.Devices
 					// Logout is sent only while a session key exists. Its reply is ignored.
 					if (pHTTP != null && !string.IsNullOrEmpty(Authkey))
 					{
-						CrestronHomeJSONLogout mResponse = pHTTP.getJSON<CrestronHomeJSONLogout>("/cws/logout", 1);
+						pHTTP.getJSON<CrestronHomeJSONLogout>("/cws/logout", 1);
 					}
 
 					pHTTP?.Dispose();
@@ -276,7 +276,7 @@ namespace SOLNOTEC.Devices
 			}
 			catch (Exception e)
 			{
-				onException?.Invoke($"{nameof(SOLNOTECCrestronHome)}.{nameof(CrestronHomeLogin)}", e); ;
+				onException?.Invoke($"{nameof(SOLNOTECCrestronHome)}.{nameof(CrestronHomeLogin)}", e);
 			}
 
 			return HttpStatusCode.BadGateway;
@@ -463,7 +463,7 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// True if the room is not yet listed
 		/// </summary>
-		private bool CrestronHomeRoomsList(CrestronHomeJSONRoom room)
+		private bool CrestronHomeRoomNotListed(CrestronHomeJSONRoom room)
 		{
 			// Returns true when no room with this id has been added yet.
 			return Rooms.All(r => r.RoomID != room.id);
