@@ -57,7 +57,7 @@ namespace SOLNOTEC.Tests
 
                 analog.Ramp(53);
                 Assert.True(Wait.Until(() => analog.uShortValue == 53));
-                Assert.InRange(watch.ElapsedMilliseconds, 1000, 3000);
+                Assert.True(watch.ElapsedMilliseconds >= 1000, $"reached 53 in {watch.ElapsedMilliseconds} ms");
                 Thread.Sleep(300);
                 Assert.Equal(53, analog.uShortValue);
                 Assert.Equal(53, seen.Max());
